@@ -1,0 +1,75 @@
+using NAudio.CoreAudioApi;
+using NAudio.Wave;
+using SnapToolsWPF.utils;
+using System.Collections.Generic;
+
+namespace SnapToolsWPF.overlay.video.naudio;
+
+class NAudioUtils
+{
+    public static List<string> GetCaptureDevicesWaveIn()
+    {
+        List<string> output = [];
+
+        for (int i = 0; i < WaveIn.DeviceCount; i++)
+        {
+            output.Add(WaveIn.GetCapabilities(i).ProductName);
+        }
+
+        return output;
+    }
+
+    public static int GetCaptureDeviceWaveInNumber(string deviceName)
+    {
+        for (int i = 0; i < WaveIn.DeviceCount; i++)
+        {
+            if (WaveIn.GetCapabilities(i).ProductName == deviceName)
+                return i;
+        }
+
+        return -1;
+    }
+
+    public static MMDevice GetCaptureDeviceWASAPI(string deviceName)
+    {
+        MMDeviceEnumerator enumerator = new MMDeviceEnumerator();
+
+        var d = enumerator.EnumerateAudioEndPoints(DataFlow.Capture, DeviceState.Active);
+
+        foreach (var device in d)
+        {
+            if (device.FriendlyName == deviceName)
+                return device;
+        }
+
+        return null;
+    }
+
+    public static List<string> GetCaptureDevicesWASAPI()
+    {
+        List<string> output = [];
+
+        MMDeviceEnumerator enumerator = new MMDeviceEnumerator();
+
+        var d = enumerator.EnumerateAudioEndPoints(DataFlow.Capture, DeviceState.Active);
+
+        foreach (var device in d)
+        {
+            output.Add(device.FriendlyName);
+        }
+
+        return output;
+    }
+
+    public static int GetDuration(string filePath)
+    {
+        Logger.Log("SnapToolsWPF.overlay.naudio.NAudioUtils.GetDuration: " + filePath);
+
+        WaveFileReader wf = new WaveFileReader(filePath);
+
+        double duration = Math.Round(wf.TotalTime.TotalMilliseconds);
+        wf.Close();
+
+        return (int) duration;
+    }
+}
