@@ -1,4 +1,7 @@
 using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.Media;
 using System.Windows;
 using System.Runtime.CompilerServices;
 using System.Diagnostics;
@@ -16,6 +19,9 @@ using Windows.Media.Ocr;
 using Windows.Storage;
 using Windows.Globalization;
 using Application = System.Windows.Application;
+using OverlayNotification = SnapToolsWPF.overlay.Notification;
+using OverlayScreenshot = SnapToolsWPF.overlay.screenshot.Overlay;
+using SnapToolsWPF.utils;
 
 namespace SnapToolsWPF;
 public partial class App: Application
@@ -24,7 +30,7 @@ public partial class App: Application
     {
         // This runs before any overlay window is created. Per-monitor awareness makes screen
         // coordinates from the commands physical pixels on every display.
-        Program.SetProcessDpiAwareness(Program.PROCESS_DPI_AWARENESS.Process_Per_Monitor_DPI_Aware);
+        Utilities.SetProcessDpiAwareness(Utilities.PROCESS_DPI_AWARENESS.Process_Per_Monitor_DPI_Aware);
         
         // An overlay that fails to initialise is only reported, and the command loop below still
         // starts.
@@ -32,6 +38,8 @@ public partial class App: Application
         {
             OverlayNotification.Init();
             OverlayScreenshot.Init();
+            overlay.selection.Overlay.Init();
+            keyListener.Add();
         }
         catch (Exception exception)
         {
@@ -103,31 +111,31 @@ public partial class App: Application
                         }
                         else if (command == "GetApplicationWindowsData")
                         {
-                            Program.SendString(socket, Program.GetApplicationWindowsData(true));
+                            SendString(socket, (string)Utilities.GetApplicationWindowsData(true));
                         }
                         else if (command == "GetDisplayBounds")
                         {
-                            Program.SendString(socket, Program.GetDisplaysBounds());
+                            SendString(socket, Utilities.GetDisplaysBounds());
                         }
                         else if (command == "GetDisplayBoundsAtMousePosition")
                         {
-                            Program.SendString(socket, Program.GetDisplayBoundsAtMousePosition(true));
+                            SendString(socket, (string)Utilities.GetDisplayBoundsAtMousePosition(true));
                         }
                         else if (command == "GetMousePosition")
                         {
-                            Program.SendString(socket, Program.GetMousePosition());
+                            SendString(socket, Utilities.GetMousePosition());
                         }
                         else if (command == "GetOCRLanguages")
                         {
-                            Program.SendString(socket, Program.GetOCRLanguages());
+                            SendString(socket, Utilities.GetOCRLanguages());
                         }
                         else if (command == "GetPreferredLanguages")
                         {
-                            Program.SendString(socket, Program.GetPreferredLanguages());
+                            SendString(socket, Utilities.GetPreferredLanguages());
                         }
                         else if (command == "GetVirtualScreen")
                         {
-                            Program.SendString(socket, Program.GetVirtualScreen(true));
+                            SendString(socket, (string)Utilities.GetVirtualScreen(true));
                         }
                         else if (command == "GetWindowTitleFromPoint")
                         {
@@ -135,7 +143,7 @@ public partial class App: Application
                             string[] p = data[2].Trim().Trim().Split(',');
                             int x = int.Parse(p[0]);
                             int y = int.Parse(p[1]);
-                            Program.SendString(socket, Program.GetWindowTitleFromPoint(x, y));
+                            SendString(socket, Utilities.GetWindowTitleFromPoint(x, y));
                         }
                         else if (command == "GrabRegion")
                         {
@@ -145,23 +153,23 @@ public partial class App: Application
                             int y = int.Parse(g[1]);
                             int width = int.Parse(g[2]);
                             int height = int.Parse(g[3]);
-                            string bytes = Program.GrabRegion(x, y, width, height);
-                            Program.SendString(socket, bytes);
+                            string bytes = Utilities.GrabRegion(x, y, width, height);
+                            SendString(socket, bytes);
                         }
                         else if (command == "GrabRegionScroll")
                         {
                             // The scrolling capture runs on its own task so this loop keeps
                             // reading commands while it waits out the delay. Its reply may
                             // therefore arrive after replies to later commands.
-                            Task.Run(() => {
+                            Task.Run(async () => {
                                 string[] s = data[2].Trim().Trim().Split(',');
                                 int x = int.Parse(s[0]);
                                 int y = int.Parse(s[1]);
                                 int width = int.Parse(s[2]);
                                 int height = int.Parse(s[3]);
                                 int delay = int.Parse(s[4]);
-                                string bytes = Program.GrabRegionScroll(x, y, width, height, delay);
-                                Program.SendString(socket, bytes);
+                                string bytes = await Utilities.GrabRegionScroll(x, y, width, height, 0, uiLanguageStringsOverlayScreenshot["message_scroll_capture_end_reached"], uiLanguageStringsOverlayScreenshot["message_scroll_capture_limit_reached_repeat"], Path.Join(Path.GetTempPath(), "Capture.png"), delay);
+                                SendString(socket, bytes);
                             });
                         }
                         else if (command == "MoveMouse")
@@ -170,7 +178,7 @@ public partial class App: Application
                             int x = int.Parse(xy[0]);
                             int y = int.Parse(xy[1]);
 
-                            Program.SetMousePosition(x, y);
+                            Utilities.SetCursorPos(x, y);
                         }
                         else if (command == "MoveMouseTo")
                         {
@@ -178,7 +186,7 @@ public partial class App: Application
                             int x = int.Parse(p[0]);
                             int y = int.Parse(p[1]);
 
-                            Program.SetCursorPos(x, y);
+                            Utilities.SetCursorPos(x, y);
                         }
                         else if (command == "PerformOCR")
                         {
@@ -188,16 +196,16 @@ public partial class App: Application
                             int y = int.Parse(p[1]);
                             int width = int.Parse(p[2]);
                             int height = int.Parse(p[3]);
-                            // The fifth field is the OCR language index, passed unchanged to
-                            // PerformOCRAsync.
+                            // The fifth field is the OCR language index into
+                            // OcrEngine.AvailableRecognizerLanguages; its tag goes to PerformOCRAsync.
                             int lang_index = int.Parse(p[4]);
 
-                            var bitmap = Program.Capture(x, y, width, height);
+                            var bitmap = Utilities.Capture(x, y, width, height);
                             // A null capture still gets a reply, an empty string. The await holds
                             // this loop, so no further command is read until OCR finishes.
-                            string text = bitmap == null ? "" : await Program.PerformOCRAsync(bitmap, lang_index);
+                            string text = bitmap == null ? "" : await Utilities.PerformOCRAsync(bitmap, OcrEngine.AvailableRecognizerLanguages[lang_index].LanguageTag);
                             
-                            Program.SendString(socket, text);
+                            SendString(socket, text);
                         }
                         else if (command == "PerformOCROnImage")
                         {
@@ -216,9 +224,9 @@ public partial class App: Application
                             var bitmap = (Bitmap)Bitmap.FromStream(stream);
                             stream.Close();
 
-                            string text = bitmap == null ? "" : await Program.PerformOCRAsync(bitmap, lang_index);
+                            string text = bitmap == null ? "" : await Utilities.PerformOCRAsync(bitmap, OcrEngine.AvailableRecognizerLanguages[lang_index].LanguageTag);
 
-                            Program.SendString(socket, text);
+                            SendString(socket, text);
                         }
                         else if (command == "ShowNotification")
                         {
@@ -236,7 +244,8 @@ public partial class App: Application
                         {
                             Dispatcher.Invoke(delegate ()
                             {
-                                OverlayScreenshot.Show(socket, data[2]);
+                                dataSocket = socket;
+                                OverlayScreenshot.Show(data[2]);
                             });
                         }
                     }
@@ -244,5 +253,104 @@ public partial class App: Application
                 }
             }
         });
+    }
+
+    public const string EVENT_CLIPBOARD_NEW_IMAGE = "ClipboardNewImage";
+    public const string EVENT_CLIPBOARD_NEW_TEXT = "ClipboardNewText";
+    public const string EVENT_KEY_PRINT_SCREEN = "KeyPrintScreen";
+
+    public static bool DEBUG = false;
+
+    /// <summary>
+    /// Socket of the last ShowOverlayScreenshot command; overlay results and clipboard and key
+    /// events are sent on it.
+    /// </summary>
+    public static int dataSocket = 0;
+
+    /// <summary>
+    /// 1 while the selection overlay shows, -1 while nothing does.
+    /// </summary>
+    public static int currentOverlayShowingID = -1;
+
+    /// <summary>
+    /// Reports the PrintScreen key while no overlay is open.
+    /// </summary>
+    internal static readonly KeyListener keyListener = new KeyListener(Keys.PrintScreen, () => SendString(dataSocket, EVENT_KEY_PRINT_SCREEN));
+
+    /// <summary>
+    /// Scheme names of the screenshot overlay's page and their selection colours.
+    /// </summary>
+    public static readonly Dictionary<string, string> COLOR_SCHEMES = new Dictionary<string, string>
+    {
+        { "blue", "#2196F3" },
+        { "green", "#4CAF50" },
+        { "orange", "#FF9800" },
+        { "red", "#F44336" },
+        { "purple", "#9C27B0" }
+    };
+
+    /// <summary>
+    /// English strings of the screenshot overlay: its page's labels and the messages and dialog
+    /// titles that the C# side shows.
+    /// </summary>
+    public static readonly Dictionary<string, string> uiLanguageStringsOverlayScreenshot = new Dictionary<string, string>
+    {
+        { "button_screenshot", "Screenshot" },
+        { "button_interval", "Interval" },
+        { "label_interval_seconds", "Seconds" },
+        { "label_interval_repeat", "Repeat" },
+        { "button_scroll_vertically", "Scroll vertically" },
+        { "button_scroll_horizontally", "Scroll horizontally" },
+        { "label_draw_pointer", "Pointer" },
+        { "button_ocr", "OCR" },
+        { "option_ocr_language_default", "Default language" },
+        { "option_ocr_add_language", "Add language..." },
+        { "button_cancel", "Cancel" },
+        { "title_notepad", "Notepad" },
+        { "button_copy", "Copy" },
+        { "button_export_txt", "Export TXT" },
+        { "title_palette", "Palette" },
+        { "button_pick_color", "Pick" },
+        { "button_export_css", "Export CSS" },
+        { "button_export_png", "Export PNG" },
+        { "message_scroll_capture_end_reached", "The end of the page is reached." },
+        { "message_scroll_capture_limit_reached_repeat", "The size limit is reached: the capture so far is saved and the capture goes on." },
+        { "save_dialog_title_palette_colors", "Save palette colours" },
+        { "save_dialog_title_notepad_texts", "Save notepad texts" }
+    };
+
+    private static readonly object sendLock = new object();
+
+    /// <summary>
+    /// Writes the line "<socket> <text>" to standard output, where the parent process reads it.
+    /// </summary>
+    public static void SendString(int socket, string text)
+    {
+        lock (sendLock)
+        {
+            Console.Out.WriteLine(socket + " " + text);
+            Console.Out.Flush();
+        }
+    }
+
+    public static void CancelCurrentOverlay()
+    {
+        if (currentOverlayShowingID == 1)
+        {
+            overlay.selection.Overlay.Cancel();
+        }
+    }
+
+    public static void PlayCaptureSound()
+    {
+        SystemSounds.Asterisk.Play();
+    }
+
+    /// <summary>
+    /// The primary display's scale written with a dot, e.g. "1.25".
+    /// </summary>
+    public static string GetScaleFactorHtml()
+    {
+        return Utilities.GetDisplayScale().ToString(CultureInfo.InvariantCulture);
     }
 }

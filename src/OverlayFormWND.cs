@@ -16,6 +16,8 @@ internal class OverlayFormWND : OverlayForm
     {
         // register the global "cancel" keyboard shortcut (ALT+ESC)
         Utilities.RegisterHotKey(Handle, 0, (uint)1, (int)Keys.Escape);
+        // without this registration WM_CLIPBOARDUPDATE never arrives
+        Utilities.AddClipboardFormatListener(Handle);
     }
 
     public void Close()

@@ -73,8 +73,9 @@ internal class ImageStitcher
                 }
                 if (foundMatch)
                 {
-                    // Adds back the leading rows dropped by FindPreferredRow.
-                    return rowShift == -1 ? i : i - rowShift;
+                    // The chunk starts at image2's row 1, after the leading rows dropped by
+                    // FindPreferredRow, so those rows are added back to the overlap.
+                    return rowShift == -1 ? i + 1 : i + 1 + rowShift;
                 }
             }
 
@@ -98,7 +99,7 @@ internal class ImageStitcher
                 {
                     nextChunkSize = chunkSize - rowShift;
                 }
-                newChunk = chunk[(rowShift * rowLength)..(nextChunkSize * rowLength)];
+                newChunk = chunk[(rowShift * rowLength)..((rowShift + nextChunkSize) * rowLength)];
             }
             
             return ComparePixelData(pixelData1, pixelData2, image1, direction, nextChunkSize, newChunk, rowShift);

@@ -110,6 +110,13 @@ namespace SnapToolsWPF.overlay.screenshot
 
         public static async void Init(bool enableCompatibilityMode = false)
         {
+            form = new OverlayForm(true)
+            {
+                ShowInTaskbar = false,
+                StartPosition = FormStartPosition.Manual,
+                TopMost = true
+            };
+            keyListener = new KeyListener(Keys.PrintScreen, () => ExecuteScriptAsync("Overlay.onKeyPrintScreen()"));
             await InitWebview(enableCompatibilityMode);
         }
 
@@ -185,7 +192,7 @@ namespace SnapToolsWPF.overlay.screenshot
 
         private static void LoadHtml()
         {
-            string html = _Data.HTML;
+            string html = Data.HTML;
 
             // Replace default scale factor until changed by JavaScript
             int startIndex = html.IndexOf("// SCALE_FACTOR_START", StringComparison.Ordinal) + "// SCALE_FACTOR_START".Length;

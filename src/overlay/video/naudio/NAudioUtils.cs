@@ -11,9 +11,9 @@ class NAudioUtils
     {
         List<string> output = [];
 
-        for (int i = 0; i < WaveIn.DeviceCount; i++)
+        for (int i = 0; i < WaveInEvent.DeviceCount; i++)
         {
-            output.Add(WaveIn.GetCapabilities(i).ProductName);
+            output.Add(WaveInEvent.GetCapabilities(i).ProductName);
         }
 
         return output;
@@ -21,9 +21,9 @@ class NAudioUtils
 
     public static int GetCaptureDeviceWaveInNumber(string deviceName)
     {
-        for (int i = 0; i < WaveIn.DeviceCount; i++)
+        for (int i = 0; i < WaveInEvent.DeviceCount; i++)
         {
-            if (WaveIn.GetCapabilities(i).ProductName == deviceName)
+            if (WaveInEvent.GetCapabilities(i).ProductName == deviceName)
                 return i;
         }
 
