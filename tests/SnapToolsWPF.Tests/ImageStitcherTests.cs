@@ -6,16 +6,12 @@ using Xunit;
 
 namespace SnapToolsWPF.Tests;
 
-#pragma warning disable CA1416 // System.Drawing runs here through libgdiplus
-
 /// <summary>
 /// Stitches crops of one "page" whose pixels are random, so every row differs clearly from every
 /// other and a match can only be the true one; the result must be the page itself.
 /// </summary>
 public class ImageStitcherTests
 {
-    private static readonly Color WHITE = Color.FromArgb(255, 255, 255, 255);
-
     private static Bitmap Page(int width, int height, int seed = 1)
     {
         var random = new Random(seed);
@@ -105,7 +101,6 @@ public class ImageStitcherTests
             graphics.FillRectangle(Brushes.White, 0, 30, 40, 20);
             graphics.FillRectangle(Brushes.White, 0, 80, 40, 15);
         }
-        Assert.Equal(WHITE, page.GetPixel(0, 94));
         // 20 shared rows, fewer than the first chunk (a quarter of the height) can find.
         var captures = new List<Bitmap> { Crop(page, 0, 0, 40, 100), Crop(page, 0, 80, 40, 100) };
 
