@@ -199,10 +199,14 @@ internal class Utilities
         EnumWindows((hWnd, lParam) =>
         {
             GetWindowThreadProcessId(hWnd, out uint processId);
+            if (!IsWindowVisible(hWnd) || processId == Environment.ProcessId || (!includeMinimized && IsIconic(hWnd)))
+            {
+                return true;
+            }
+            // Most enumerated windows are hidden, so cloaking and title are read only for the rest.
             DwmGetWindowAttribute(hWnd, DWMWA_CLOAKED, out int cloaked, sizeof(int));
             string title = GetWindowTitle(hWnd);
-            if (IsWindowVisible(hWnd) && cloaked == 0 && processId != Environment.ProcessId
-                && (includeMinimized || !IsIconic(hWnd)) && (includeUntitled || title.Length > 0))
+            if (cloaked == 0 && (includeUntitled || title.Length > 0))
             {
                 DwmGetWindowAttribute(hWnd, DWMWA_EXTENDED_FRAME_BOUNDS, out RECT rect, Marshal.SizeOf<RECT>());
                 windows.Add(new Dictionary<string, object>
