@@ -123,7 +123,7 @@ internal class ImageStitcher
                Math.Abs(b1 - b2) <= COLOR_TOLERANCE;
     }
 
-    private static byte[] GetPixelData(Bitmap image, int direction)
+    internal static byte[] GetPixelData(Bitmap image, int direction)
     {
         // Turning columns into rows lets one comparison serve both directions; the bitmap is
         // rotated back after reading.

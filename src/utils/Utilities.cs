@@ -340,16 +340,7 @@ internal class Utilities
 
     private static bool CompareBitmapsFast(Bitmap bitmap1, Bitmap bitmap2)
     {
-        return GetPixelBytes(bitmap1).AsSpan().SequenceEqual(GetPixelBytes(bitmap2));
-    }
-
-    private static byte[] GetPixelBytes(Bitmap bitmap)
-    {
-        BitmapData data = bitmap.LockBits(new Rectangle(Point.Empty, bitmap.Size), ImageLockMode.ReadOnly, PixelFormat.Format32bppArgb);
-        byte[] bytes = new byte[Math.Abs(data.Stride) * data.Height];
-        Marshal.Copy(data.Scan0, bytes, 0, bytes.Length);
-        bitmap.UnlockBits(data);
-        return bytes;
+        return ImageStitcher.GetPixelData(bitmap1, 0).AsSpan().SequenceEqual(ImageStitcher.GetPixelData(bitmap2, 0));
     }
 
     private static void ShowNotification(string message)
