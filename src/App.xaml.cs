@@ -79,7 +79,7 @@ public partial class App: Application
 
                         break;
                     }
-                    else
+                    else try
                     {
                         // A message is "<socket> <command> [args...]" split on single spaces, so
                         // no argument may contain a space. The socket number is handed back with
@@ -94,7 +94,7 @@ public partial class App: Application
                         {
 		       		            try
             		            {
-                                Process Settings = new Process();
+                                using Process Settings = new Process();
                                 ProcessStartInfo settingStartInfo = new ProcessStartInfo();
                                 settingStartInfo.CreateNoWindow = true;
                                 settingStartInfo.UseShellExecute = false;
@@ -222,16 +222,17 @@ public partial class App: Application
                             var bytes = Convert.FromBase64String(imageData);
                             var stream = new MemoryStream(bytes) { Position = 0 };
                             var bitmap = (Bitmap)Bitmap.FromStream(stream);
-                            stream.Close();
 
                             string text = bitmap == null ? "" : await Utilities.PerformOCRAsync(bitmap, OcrEngine.AvailableRecognizerLanguages[lang_index].LanguageTag);
+                            // The bitmap reads from the stream, so it stays open until OCR is done.
+                            stream.Close();
 
                             SendString(socket, text);
                         }
                         else if (command == "ShowNotification")
                         {
                             // The fourth field is scaled by 100, so "2.5" becomes 250.
-                            var duration = float.Parse(data[3]) * 100;
+                            var duration = float.Parse(data[3], CultureInfo.InvariantCulture) * 100;
                             Dispatcher.Invoke(delegate ()
                             {
                                 // The text arrives URI-escaped because raw spaces would split it
@@ -249,7 +250,17 @@ public partial class App: Application
                             });
                         }
                     }
+                    catch (Exception exception)
+                    {
+                        // A malformed command is only reported; the loop goes on with the next one.
+                        Logger.Log("ERROR: SnapToolsWPF.App: " + message + "; " + exception.Message, true);
+                    }
 
+                }
+                else
+                {
+                    // Standard input is closed, so no further command can arrive.
+                    break;
                 }
             }
         });

@@ -18,7 +18,7 @@ internal static class PrintHelper
         var image = Image.FromFile("c:\\temp\\bullseye.png");
         var stream = new MemoryStream();
         image.Save(stream, ImageFormat.Png);
-        base64 = "data:image/png;base64," + System.Convert.ToBase64String(stream.GetBuffer());
+        base64 = "data:image/png;base64," + System.Convert.ToBase64String(stream.ToArray());
         stream.Dispose();
         image.Dispose();
     }
@@ -36,11 +36,12 @@ internal static class PrintHelper
         // decoding.
         var stream = new MemoryStream(System.Convert.FromBase64String(base64[(base64.IndexOf(",", StringComparison.Ordinal) + 1)..])) { Position = 0 };
         var image = Image.FromStream(stream);
-        stream.Dispose();
 
         // Stretched to the full page, ignoring aspect ratio; always one page.
         ev.Graphics.DrawImage(image, ev.PageBounds.X, ev.PageBounds.Y, ev.PageBounds.Width, ev.PageBounds.Height);
         image.Dispose();
+        // The image reads from the stream for as long as it lives.
+        stream.Dispose();
         ev.HasMorePages = false;
     }
 }

@@ -73,7 +73,7 @@ namespace SnapToolsWPF.overlay {
                 int height = currentScreen?.Height ?? 0;
                 form.SetDesktopLocation(x + (width / 2 - contentWidth / 2), y + (height / 2 - contentHeight / 2));
                 form.Opacity = 1;
-                Thread.Sleep(duration);
+                await Task.Delay(duration);
                 while (form.Opacity > 0) {
                     await Task.Delay((int)(form.Opacity * 100));
                     form.Opacity -= 0.1;

@@ -296,8 +296,9 @@ internal class ImageStitcher
 
         var stream = new MemoryStream();
         canvas.Save(stream, ImageFormat.Png);
-        var result = System.Convert.ToBase64String(stream.GetBuffer());
+        var result = System.Convert.ToBase64String(stream.ToArray());
         stream.Dispose();
+        canvasGraphics.Dispose();
         canvas.Dispose();
         return $"data:image/png;base64,{result}";
     }

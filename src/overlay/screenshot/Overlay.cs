@@ -110,6 +110,7 @@ namespace SnapToolsWPF.overlay.screenshot
 
         public static async void Init(bool enableCompatibilityMode = false)
         {
+            Overlay.enableCompatibilityMode = enableCompatibilityMode;
             form = new OverlayForm(true)
             {
                 ShowInTaskbar = false,
@@ -176,13 +177,8 @@ namespace SnapToolsWPF.overlay.screenshot
 
         public static Task ExecuteScriptAsync(string script)
         {
-            return Task.Run(() =>
-            {
-                webview.BeginInvoke(new Action(async delegate ()
-                {
-                    await webview.ExecuteScriptAsync(script);
-                }));
-            });
+            // The task ends when the script has run on the webview's thread.
+            return Task.Run(() => (Task)webview.Invoke(new Func<Task>(() => webview.ExecuteScriptAsync(script))));
         }
 
         public static bool IsShowing()
@@ -360,15 +356,13 @@ namespace SnapToolsWPF.overlay.screenshot
                     try
                     {
                         SettingsOCR settings = JsonSerializer.Deserialize<SettingsOCR>(message.Substring("PerformOCR ".Length, message.Length - "PerformOCR ".Length));
-                        Bitmap image = new Bitmap(settings.width.Value, settings.height.Value);
+                        using Bitmap image = new Bitmap(settings.width.Value, settings.height.Value);
                         using (Graphics graphics = Graphics.FromImage(image))
                         {
                             graphics.DrawImage((Bitmap)form.BackgroundImage, -settings.x.Value, -settings.y.Value);
                         }
                         string jsonText = await Utilities.PerformOCRAsync(image, settings.ocrLanguage);
                         await ExecuteScriptAsync("Overlay.onPerformedOCR(" + jsonText + ")");
-                        image.Dispose();
-                        image = null;
                     }
                     catch (Exception ex)
                     {
@@ -466,12 +460,13 @@ namespace SnapToolsWPF.overlay.screenshot
                                     Rectangle _vScreen = (Rectangle) Utilities.GetVirtualScreen(false);
                                     Utilities.DrawPointer(graphics, _vScreen.X + result.x.Value, _vScreen.Y + result.y.Value);
                                 }
-                                ms2.Close();
 
                                 ms2 = new MemoryStream();
                                 b.Save(ms2, ImageFormat.Png);
-                                result.base64 = "data:image/png;base64," + Convert.ToBase64String(ms2.GetBuffer());
+                                result.base64 = "data:image/png;base64," + Convert.ToBase64String(ms2.ToArray());
                                 b.Dispose();
+                                // b reads from ms for as long as it lives.
+                                ms.Close();
                                 ms2.Close();
                             }
                             break;
@@ -506,7 +501,7 @@ namespace SnapToolsWPF.overlay.screenshot
             }
         }
 
-        public static async void Show(string data)
+        public static async void Show(string data, int retries = 0)
         {
             if (webviewReady)
             {
@@ -528,7 +523,7 @@ namespace SnapToolsWPF.overlay.screenshot
 
                     MemoryStream memory = new MemoryStream();
                     bitmap.Save(memory, ImageFormat.Png);
-                    base64 = "data:image/png;base64," + Convert.ToBase64String(memory.GetBuffer());
+                    base64 = "data:image/png;base64," + Convert.ToBase64String(memory.ToArray());
                     memory.Close();
 
                     List<Dictionary<string, object>> list = (List<Dictionary<string, object>>) Utilities.GetApplicationWindowsData(false, false, false);
@@ -550,8 +545,14 @@ namespace SnapToolsWPF.overlay.screenshot
                 catch (Exception ex)
                 {
                     Logger.Log("ERROR: SnapToolsWPF.overlay.screenshot.Overlay.Show: " + ex.Message.ToString(), false);
-                    await Task.Delay(100);
-                    Show(data); // Call is needed for possible incomplete webview on first launch
+                    // Retried for a second, for a possibly incomplete webview on first launch; an
+                    // error that lasts ends the show and adds the key listener back.
+                    if (retries < 10)
+                    {
+                        await Task.Delay(100);
+                        Show(data, retries + 1);
+                    }
+                    else App.keyListener.Add();
                 }
             }
             else

@@ -84,7 +84,11 @@ namespace SnapToolsWPF.overlay.selection
                     path.AddArc(arc, 90, 90);
 
                     path.CloseFigure();
-                    e.Graphics.FillPath(new SolidBrush(backgroundColor), path);
+                    using (SolidBrush brush = new SolidBrush(backgroundColor))
+                    {
+                        e.Graphics.FillPath(brush, path);
+                    }
+                    path.Dispose();
                 }
 
                 ControlPaint.DrawBorder(e.Graphics, form.DisplayRectangle, strokeColor, ButtonBorderStyle.Solid);
@@ -182,6 +186,9 @@ namespace SnapToolsWPF.overlay.selection
             catch (Exception e)
             {
                 Logger.Log("ERROR: SnapToolsWPF.overlay.selection.Overlay.Show: " + e.Message.ToString(), true);
+                // Hides the frame, adds the key listener back and hands the caller an empty list.
+                base64s = new List<string>();
+                Hide();
             }
         }
 
@@ -221,10 +228,13 @@ namespace SnapToolsWPF.overlay.selection
             {
                 label.Text = value.ToString();
 
+                timer?.Dispose();
                 timer = new Timer
                 {
                     AutoReset = false,
-                    Interval = 1000
+                    Interval = 1000,
+                    // Elapsed runs on the form's thread, which owns the label.
+                    SynchronizingObject = form
                 };
 
                 timer.Elapsed += TimerOnElapsed;
