@@ -60,6 +60,10 @@ namespace SnapToolsWPF.utils
             $"\r\n{ApplicationWindows}\r\n" +
 
             "\r\n" +
+            "# CURRENT CAPTURE DEVICES\r\n" +
+            $"\r\nAudio: {currentAudioDevice}\r\nVideo: {currentVideoDevice}\r\n" +
+
+            "\r\n" +
             "# CAPTURE DEVICES (FFMPEG)\r\n" +
             $"\r\n{JsonSerializer.Serialize(FFmpeg.GetCaptureDevices())}\r\n" +
 
@@ -78,7 +82,7 @@ namespace SnapToolsWPF.utils
             StringBuilder errorLog = new StringBuilder();
             try
             {
-                EventLog eventLog = new EventLog { Source = source };
+                using EventLog eventLog = new EventLog { Source = source };
                 List<EventLogEntry> errors = new List<EventLogEntry>();
                 foreach (EventLogEntry entry in eventLog.Entries)
                 {

@@ -78,7 +78,7 @@ namespace SnapToolsWPF.overlay.video {
             string arguments = $"-hide_banner -list_options true -f dshow -i video=\"{EscapeArgument(videoDeviceName)}\"";
             Logger.Log($"SnapToolsWPF.overlay.video.ffmpeg.FFmpeg.GetCaptureDeviceResolutions: {FFMPEG_EXE_PATH} {arguments}", false);
 
-            Process process = CreateProcess(FFMPEG_EXE_PATH, arguments, true);
+            using Process process = CreateProcess(FFMPEG_EXE_PATH, arguments, true);
             string errOutput = process.StandardError.ReadToEnd();
             process.WaitForExit();
 
@@ -112,7 +112,7 @@ namespace SnapToolsWPF.overlay.video {
         public static Dictionary<string, List<string>> GetCaptureDevices() {
             string arguments = "-hide_banner -list_devices true -f dshow -i dummy";
             Logger.Log($"SnapToolsWPF.overlay.video.ffmpeg.FFmpeg.GetCaptureDevices: {FFMPEG_EXE_PATH} {arguments}", false);
-            Process process = CreateProcess(FFMPEG_EXE_PATH, arguments, true);
+            using Process process = CreateProcess(FFMPEG_EXE_PATH, arguments, true);
             string errOutput = process.StandardError.ReadToEnd();
             process.WaitForExit();
 
@@ -156,7 +156,7 @@ namespace SnapToolsWPF.overlay.video {
                 await Task.Delay(1500);
                 ffmpegProcess.Kill();
             });
-            string output = ffmpegProcess.StandardError.ReadToEnd();
+            string output = await ffmpegProcess.StandardError.ReadToEndAsync();
             return !output.Contains("I/O error");
         }
 
@@ -216,7 +216,7 @@ namespace SnapToolsWPF.overlay.video {
 
         public static async void WebcamShowNew(int deviceIndex, int x, int y, int width, int height, string background, double threshold = 0.9) {
             string arguments = $"{deviceIndex} {x} {y} {width} {height} \"{EscapeArgument(background)}\" {threshold}";
-            System.Windows.Forms.MessageBox.Show(arguments);
+            if (App.DEBUG) System.Windows.Forms.MessageBox.Show(arguments);
 
             try {
                 WebcamHide(false);
@@ -239,14 +239,19 @@ namespace SnapToolsWPF.overlay.video {
                 Utilities.SetForegroundWindow(Utilities.GetShellWindow());
 
                 var context = System.Threading.SynchronizationContext.Current;
+                Process process = webcamProcess;
                 Task.Run(async () => {
+                    // Polls until the helper is ready, reports an error or exits.
                     while (true) {
                         System.Threading.Thread.Sleep(100);
                         if (File.Exists(tempFileError)) {
                             File.Delete(tempFileError);
-                            SignalError(App.statusSocket);
+                            context.Post(_ => SignalError(App.statusSocket), null);
+                            return;
                         } else if (File.Exists(tempFileReady)) {
                             break;
+                        } else if (process.HasExited) {
+                            return;
                         }
                     }
                     File.Delete(tempFileReady);

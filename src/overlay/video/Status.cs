@@ -9,6 +9,8 @@ namespace SnapToolsWPF.overlay.video;
 
 internal class StatusForm : Form
 {
+    public bool closeAllowed = false;
+
     public static Dictionary<string, Icon> ICONS = new()
     {
         { "pause", Icon.ExtractAssociatedIcon($"{Utilities.GetCurrentWorkingDirectory()}\\pause.ico") },
@@ -44,8 +46,8 @@ internal class StatusForm : Form
 
     protected override void OnFormClosing(FormClosingEventArgs e)
     {
-        // Every close request is cancelled, whatever its source.
-        e.Cancel = true;
+        // Every close request is cancelled but the one from Status.Close.
+        e.Cancel = !closeAllowed;
         base.OnFormClosing(e);
     }
 }
@@ -70,6 +72,7 @@ internal class Status
     {
         System.Threading.SynchronizationContext.Current.Post(_ =>
         {
+            form.closeAllowed = true;
             form.Close();
         }, null);
     }

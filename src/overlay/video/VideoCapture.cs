@@ -60,6 +60,7 @@ namespace SnapToolsWPF.overlay.video
                 StandardInputEncoding = Encoding.UTF8,
                 StandardOutputEncoding = Encoding.UTF8
             };
+            captureProcess?.Dispose();
             captureProcess = new Process();
             captureProcess.StartInfo = ps;
             captureProcess.EnableRaisingEvents = true;

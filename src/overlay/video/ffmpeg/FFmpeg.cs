@@ -107,7 +107,7 @@ namespace SnapToolsWPF.overlay.video.ffmpeg
 
             Logger.Log(typeof(FFmpeg) + ".GetCaptureDeviceResolutions: " + FFMPEG_EXE_PATH + " " + arguments);
 
-            Process ffmpegProcess = CreateProcess(FFMPEG_EXE_PATH, arguments, true);
+            using Process ffmpegProcess = CreateProcess(FFMPEG_EXE_PATH, arguments, true);
             string data = ffmpegProcess.StandardError.ReadToEnd();
             ffmpegProcess.WaitForExit();
 
@@ -159,7 +159,7 @@ namespace SnapToolsWPF.overlay.video.ffmpeg
 
             Logger.Log(typeof(FFmpeg) + ".GetCaptureDevices: " + FFMPEG_EXE_PATH + " " + arguments);
 
-            Process ffmpegProcess = CreateProcess(FFMPEG_EXE_PATH, arguments, true);
+            using Process ffmpegProcess = CreateProcess(FFMPEG_EXE_PATH, arguments, true);
             string data = ffmpegProcess.StandardError.ReadToEnd();
             ffmpegProcess.WaitForExit();
 
@@ -218,6 +218,8 @@ namespace SnapToolsWPF.overlay.video.ffmpeg
             if (hasAborted)
             {
                 App.SendString(App.dataSocket, JsonSerializer.Serialize(Abort(ABORT_MESSAGE_DEFAULT)));
+                // The abort is reported once; the next recording starts afresh.
+                hasAborted = false;
                 return false;
             }
 
@@ -225,8 +227,6 @@ namespace SnapToolsWPF.overlay.video.ffmpeg
             settings.height -= settings.height % 2;
 
             FFmpeg.settings = settings;
-
-            hasAborted = false;
 
             FFmpegCapture capture = new(settings);
 
@@ -267,11 +267,11 @@ namespace SnapToolsWPF.overlay.video.ffmpeg
                     return false;
                 }
 
-                string arguments = "-safe 0 -f concat -i \"" + concatFilePath + "\" -c copy \"" + settings.outputFolder + "\\" + settings.outputName + EXTENSION_VIDEO + "\"";
+                string arguments = "-safe 0 -f concat -i \"" + concatFilePath + "\" -c copy -y \"" + settings.outputFolder + "\\" + settings.outputName + EXTENSION_VIDEO + "\"";
 
                 Logger.Log(typeof(FFmpeg) + ".GrabRegionAssemble: " + FFMPEG_EXE_PATH + " " + arguments);
 
-                Process ffmpegProcess = CreateProcess(FFMPEG_EXE_PATH, arguments);
+                using Process ffmpegProcess = CreateProcess(FFMPEG_EXE_PATH, arguments);
                 ffmpegProcess.WaitForExit();
 
                 try
@@ -283,7 +283,7 @@ namespace SnapToolsWPF.overlay.video.ffmpeg
                     Logger.Log("ERROR: " + typeof(FFmpeg) + ".GrabRegionAssemble: Unable to delete '" + concatFilePath + "'; " + ex.Message);
                 }
 
-                return true;
+                return ffmpegProcess.ExitCode == 0;
             }
             else
             {
@@ -398,7 +398,7 @@ namespace SnapToolsWPF.overlay.video.ffmpeg
                 ffmpegProcess.Kill();
             });
 
-            string data = ffmpegProcess.StandardError.ReadToEnd();
+            string data = await ffmpegProcess.StandardError.ReadToEndAsync();
 
             return !data.Contains("I/O error");
         }
@@ -522,9 +522,11 @@ namespace SnapToolsWPF.overlay.video.ffmpeg
                 Utilities.SetForegroundWindow(Utilities.GetShellWindow());
 
                 SynchronizationContext context = SynchronizationContext.Current;
+                Process process = webcamProcess;
 
                 Task.Run(async () =>
                 {
+                    // Polls until the helper is ready, reports an error or exits.
                     while (true)
                     {
                         System.Threading.Thread.Sleep(100);
@@ -532,11 +534,16 @@ namespace SnapToolsWPF.overlay.video.ffmpeg
                         if (File.Exists(tempFileError))
                         {
                             File.Delete(tempFileError);
-                            SignalError(App.statusSocket);
+                            context.Post(_ => SignalError(App.statusSocket), null);
+                            return;
                         }
                         else if (File.Exists(tempFileReady))
                         {
                             break;
+                        }
+                        else if (process.HasExited)
+                        {
+                            return;
                         }
                     }
 

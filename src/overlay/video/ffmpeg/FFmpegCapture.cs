@@ -110,7 +110,7 @@ namespace SnapToolsWPF.overlay.video.ffmpeg
 
                 Logger.Log(typeof(FFmpegCapture) + ".Assemble: " + FFmpeg.FFMPEG_EXE_PATH + " " + arguments);
 
-                Process ffmpegProcess = new() {
+                using Process ffmpegProcess = new() {
                     StartInfo = new()
                     {
                         FileName = FFmpeg.FFMPEG_EXE_PATH,
@@ -132,6 +132,12 @@ namespace SnapToolsWPF.overlay.video.ffmpeg
                     {
                         Logger.Log("ERROR: " + typeof(FFmpegCapture) + ".Assemble: Unable to delete '" + outputFilePath + "'; " + ex.Message);
                     }
+                }
+
+                if (ffmpegProcess.ExitCode != 0)
+                {
+                    Logger.Log("ERROR: " + typeof(FFmpegCapture) + ".Assemble: ffmpeg exited with code " + ffmpegProcess.ExitCode);
+                    return false;
                 }
 
                 Clean();

@@ -9,6 +9,8 @@ namespace SnapToolsWPF.overlay.video.ffmpeg
     {
         private const int WS_EX_TOOLWINDOW = 0x80;
 
+        private static readonly int TIMEOUT = 5000;
+
         private Process captureProcess;
         private string arguments;
 
@@ -36,7 +38,7 @@ namespace SnapToolsWPF.overlay.video.ffmpeg
 
             Logger.Log(typeof(FFmpegCaptureProcess) + ".GetDuration: " + FFmpeg.FFPROBE_EXE_PATH + " " + arguments);
             
-            Process p = new();
+            using Process p = new();
 
             ProcessStartInfo info = new()
             {
@@ -105,9 +107,15 @@ namespace SnapToolsWPF.overlay.video.ffmpeg
                     return false;
                 }
 
-                while (Utilities.SetWindowLong(captureProcess.MainWindowHandle, Utilities.GWL_EXSTYLE, WS_EX_TOOLWINDOW) == 0)
+                Stopwatch stopWatch = Stopwatch.StartNew();
+
+                // Fails when ffmpeg exits or its window does not appear in time.
+                while (captureProcess.HasExited || Utilities.SetWindowLong(captureProcess.MainWindowHandle, Utilities.GWL_EXSTYLE, WS_EX_TOOLWINDOW) == 0)
                 {
                     Application.DoEvents();
+
+                    if (captureProcess.HasExited || stopWatch.ElapsedMilliseconds > TIMEOUT)
+                        return false;
                 }
 
                 isRunning = true;

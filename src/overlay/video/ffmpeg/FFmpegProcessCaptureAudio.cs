@@ -19,7 +19,7 @@ namespace SnapToolsWPF.overlay.video.ffmpeg {
             sb += $"-filter_complex amix=inputs={inputFilePaths.Count} -y \"{outputFilePath}\"";
 
             Logger.Log("SnapToolsWPF.overlay.video.ffmpeg.FFmpegProcessCaptureAudio.Merge: " + FFmpeg.FFMPEG_EXE_PATH + " " + sb);
-            System.Diagnostics.Process ffmpegProcess = FFmpeg.CreateProcess(FFmpeg.FFMPEG_EXE_PATH, sb);
+            using System.Diagnostics.Process ffmpegProcess = FFmpeg.CreateProcess(FFmpeg.FFMPEG_EXE_PATH, sb);
             ffmpegProcess.WaitForExit();
         }
 
@@ -28,8 +28,14 @@ namespace SnapToolsWPF.overlay.video.ffmpeg {
             string command = $"-hide_banner -i \"{filePath}\" -af \"adelay={millis}|{millis}\" -y \"{outputFilePath}\"";
 
             Logger.Log("SnapToolsWPF.overlay.video.ffmpeg.FFmpegProcessCaptureAudio.Pad: " + FFmpeg.FFMPEG_EXE_PATH + " " + command);
-            System.Diagnostics.Process ffmpegProcess = FFmpeg.CreateProcess(FFmpeg.FFMPEG_EXE_PATH, command);
+            using System.Diagnostics.Process ffmpegProcess = FFmpeg.CreateProcess(FFmpeg.FFMPEG_EXE_PATH, command);
             ffmpegProcess.WaitForExit();
+
+            // A failed run keeps the original, which is used unpadded.
+            if (ffmpegProcess.ExitCode != 0) {
+                Logger.Log("ERROR: SnapToolsWPF.overlay.video.ffmpeg.FFmpegCaptureProcessAudio.Pad: ffmpeg exited with code " + ffmpegProcess.ExitCode);
+                return filePath;
+            }
 
             try {
                 File.Delete(filePath);
@@ -45,8 +51,14 @@ namespace SnapToolsWPF.overlay.video.ffmpeg {
             string command = $"-hide_banner -ss {seconds.ToString().Replace(",", ".")} -i \"{filePath}\" -c:a copy -y \"{outputFilePath}\"";
 
             Logger.Log("SnapToolsWPF.overlay.video.ffmpeg.FFmpegProcessCaptureAudio.Trim: " + FFmpeg.FFMPEG_EXE_PATH + " " + command);
-            System.Diagnostics.Process ffmpegProcess = FFmpeg.CreateProcess(FFmpeg.FFMPEG_EXE_PATH, command);
+            using System.Diagnostics.Process ffmpegProcess = FFmpeg.CreateProcess(FFmpeg.FFMPEG_EXE_PATH, command);
             ffmpegProcess.WaitForExit();
+
+            // A failed run keeps the original, which is used untrimmed.
+            if (ffmpegProcess.ExitCode != 0) {
+                Logger.Log("ERROR: SnapToolsWPF.overlay.video.ffmpeg.FFmpegCaptureProcessAudio.Trim: ffmpeg exited with code " + ffmpegProcess.ExitCode);
+                return filePath;
+            }
 
             try {
                 File.Delete(filePath);

@@ -25,8 +25,8 @@ class NAudioCaptureProcess : CaptureProcess
     public override void Kill()
     {
         Logger.Log("SnapToolsWPF.overlay.video.naudio.NAudioCaptureProcess.Kill");
-        isRunning = false;
         Stop();
+        isRunning = false;
     }
 
     public override bool Start()

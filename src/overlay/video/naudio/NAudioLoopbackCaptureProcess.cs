@@ -28,8 +28,8 @@ class NAudioLoopbackCaptureProcess : CaptureProcess
     public override void Kill()
     {
         Logger.Log("SnapToolsWPF.overlay.video.naudio.NAudioLoopbackCaptureProcess.Kill");
-        isRunning = false;
         Stop();
+        isRunning = false;
     }
 
     public override bool Start()

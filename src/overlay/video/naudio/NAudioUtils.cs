@@ -49,13 +49,14 @@ class NAudioUtils
     {
         List<string> output = [];
 
-        MMDeviceEnumerator enumerator = new MMDeviceEnumerator();
+        using MMDeviceEnumerator enumerator = new MMDeviceEnumerator();
 
         var d = enumerator.EnumerateAudioEndPoints(DataFlow.Capture, DeviceState.Active);
 
         foreach (var device in d)
         {
             output.Add(device.FriendlyName);
+            device.Dispose();
         }
 
         return output;
