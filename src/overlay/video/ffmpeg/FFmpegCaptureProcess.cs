@@ -110,7 +110,7 @@ namespace SnapToolsWPF.overlay.video.ffmpeg
                 Stopwatch stopWatch = Stopwatch.StartNew();
 
                 // Fails when ffmpeg exits or its window does not appear in time.
-                while (captureProcess.HasExited || Utilities.SetWindowLong(captureProcess.MainWindowHandle, Utilities.GWL_EXSTYLE, WS_EX_TOOLWINDOW) == 0)
+                while (Utilities.SetWindowLong(captureProcess.MainWindowHandle, Utilities.GWL_EXSTYLE, WS_EX_TOOLWINDOW) == 0)
                 {
                     Application.DoEvents();
 
