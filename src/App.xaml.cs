@@ -92,22 +92,22 @@ public partial class App: Application
                         // the socket.
                         if (command == "AddPreferredLanguages")
                         {
-		       		            try
-            		            {
-                                using Process Settings = new Process();
+                            try
+                            {
+                                using Process settingsProcess = new Process();
                                 ProcessStartInfo settingStartInfo = new ProcessStartInfo();
                                 settingStartInfo.CreateNoWindow = true;
                                 settingStartInfo.UseShellExecute = false;
                                 settingStartInfo.FileName = "cmd.exe";
                                 settingStartInfo.Arguments = "/C start ms-settings:regionlanguage-setdisplaylanguage";
-                                Settings.StartInfo = settingStartInfo;
+                                settingsProcess.StartInfo = settingStartInfo;
 
-                                Settings.Start();
+                                settingsProcess.Start();
                             }
                             catch (Exception exception)
                             {
                                 System.Windows.MessageBox.Show(exception.Message);
-                            }	       
+                            }
                         }
                         else if (command == "GetApplicationWindowsData")
                         {
@@ -140,7 +140,7 @@ public partial class App: Application
                         else if (command == "GetWindowTitleFromPoint")
                         {
                             // The third field is "x,y", for example "100,200".
-                            string[] p = data[2].Trim().Trim().Split(',');
+                            string[] p = data[2].Trim().Split(',');
                             int x = int.Parse(p[0]);
                             int y = int.Parse(p[1]);
                             SendString(socket, Utilities.GetWindowTitleFromPoint(x, y));
@@ -148,13 +148,12 @@ public partial class App: Application
                         else if (command == "GrabRegion")
                         {
                             // The third field is "x,y,width,height", for example "0,0,800,600".
-                            string[] g = data[2].Trim().Trim().Split(',');
+                            string[] g = data[2].Trim().Split(',');
                             int x = int.Parse(g[0]);
                             int y = int.Parse(g[1]);
                             int width = int.Parse(g[2]);
                             int height = int.Parse(g[3]);
-                            string bytes = Utilities.GrabRegion(x, y, width, height);
-                            SendString(socket, bytes);
+                            SendString(socket, Utilities.GrabRegion(x, y, width, height));
                         }
                         else if (command == "GrabRegionScroll")
                         {
@@ -162,19 +161,18 @@ public partial class App: Application
                             // reading commands while it waits out the delay. Its reply may
                             // therefore arrive after replies to later commands.
                             Task.Run(async () => {
-                                string[] s = data[2].Trim().Trim().Split(',');
+                                string[] s = data[2].Trim().Split(',');
                                 int x = int.Parse(s[0]);
                                 int y = int.Parse(s[1]);
                                 int width = int.Parse(s[2]);
                                 int height = int.Parse(s[3]);
                                 int delay = int.Parse(s[4]);
-                                string bytes = await Utilities.GrabRegionScroll(x, y, width, height, 0, uiLanguageStringsOverlayScreenshot["message_scroll_capture_end_reached"], uiLanguageStringsOverlayScreenshot["message_scroll_capture_limit_reached_repeat"], Path.Join(Path.GetTempPath(), "Capture.png"), delay);
-                                SendString(socket, bytes);
+                                SendString(socket, await Utilities.GrabRegionScroll(x, y, width, height, 0, uiLanguageStringsOverlayScreenshot["message_scroll_capture_end_reached"], uiLanguageStringsOverlayScreenshot["message_scroll_capture_limit_reached_repeat"], Path.Join(Path.GetTempPath(), "Capture.png"), delay));
                             });
                         }
                         else if (command == "MoveMouse")
                         {
-                            string[] xy = data[2].Trim().Trim().Split(',');
+                            string[] xy = data[2].Trim().Split(',');
                             int x = int.Parse(xy[0]);
                             int y = int.Parse(xy[1]);
 
@@ -182,7 +180,7 @@ public partial class App: Application
                         }
                         else if (command == "MoveMouseTo")
                         {
-                            string[] p = data[2].Trim().Trim().Split(',');
+                            string[] p = data[2].Trim().Split(',');
                             int x = int.Parse(p[0]);
                             int y = int.Parse(p[1]);
 
@@ -190,7 +188,7 @@ public partial class App: Application
                         }
                         else if (command == "PerformOCR")
                         {
-                            string[] p = data[2].Trim().Trim().Split(',');
+                            string[] p = data[2].Trim().Split(',');
 
                             int x = int.Parse(p[0]);
                             int y = int.Parse(p[1]);
