@@ -61,16 +61,16 @@ namespace SnapToolsWPF.overlay {
             webview.CoreWebView2InitializationCompleted += (sender, e) => {
                 webviewReady = true;
             };
-            double dpr = (double)Screen.PrimaryScreen.Bounds.Width / System.Windows.SystemParameters.PrimaryScreenWidth;
+            double dpr = Screen.PrimaryScreen.Bounds.Width / System.Windows.SystemParameters.PrimaryScreenWidth;
             webview.NavigationCompleted += async (sender, e) => {
                 int contentWidth = (int)(int.Parse(await webview.ExecuteScriptAsync("document.getElementById('__CONTENT__').scrollWidth")) * dpr);
                 int contentHeight = (int)(int.Parse(await webview.ExecuteScriptAsync("document.getElementById('__CONTENT__').scrollHeight")) * dpr);
                 webview.Size = new Size(contentWidth, contentHeight);
-                Rectangle? currentScreen = Screen.FromPoint(Cursor.Position).Bounds;
-                int x = currentScreen?.X ?? 0;
-                int y = currentScreen?.Y ?? 0;
-                int width = currentScreen?.Width ?? 0;
-                int height = currentScreen?.Height ?? 0;
+                Rectangle currentScreen = Screen.FromPoint(Cursor.Position).Bounds;
+                int x = currentScreen.X;
+                int y = currentScreen.Y;
+                int width = currentScreen.Width;
+                int height = currentScreen.Height;
                 form.SetDesktopLocation(x + (width / 2 - contentWidth / 2), y + (height / 2 - contentHeight / 2));
                 form.Opacity = 1;
                 await Task.Delay(duration);
@@ -96,11 +96,11 @@ namespace SnapToolsWPF.overlay {
             webview.CoreWebView2.MemoryUsageTargetLevel = CoreWebView2MemoryUsageTargetLevel.Low;
             form.Controls.Add(webview);
         }
-        public static async void Show(string content, int d, int s) {
+        public static async void Show(string content, int duration, int socket) {
             if (webviewReady) {
                 try {
-                    duration = d;
-                    socket = s;
+                    Notification.duration = duration;
+                    Notification.socket = socket;
                     webview.CoreWebView2.NavigateToString(TEMPLATE.Replace("%CONTENT%", content));
                     form.Show();
                 } catch (System.Exception e) {
@@ -108,7 +108,7 @@ namespace SnapToolsWPF.overlay {
                 }
             } else {
                 await Task.Delay(100);
-                Show(content, d, s);
+                Show(content, duration, socket);
             }
         }
     }
