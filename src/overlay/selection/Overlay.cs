@@ -20,8 +20,8 @@ namespace SnapToolsWPF.overlay.selection
         private static OverlayForm form;
         private static Label label;
         private static Color strokeColor;
-        private static Screen cScreen;
-        private static double cdpr;
+        private static Screen currentScreen;
+        private static double currentDpr;
         private static Timer timer;
         private static Color backgroundColor = ColorTranslator.FromHtml("#111111");
         private static Color foregroundColor = ColorTranslator.FromHtml("#E9E9E9");
@@ -65,7 +65,7 @@ namespace SnapToolsWPF.overlay.selection
 
                 if (label.Text.Length > 0)
                 {
-                    radius = (int)(FONT_SIZE * settings.countDown.ToString().Length * cdpr);
+                    radius = (int)(FONT_SIZE * settings.countDown.ToString().Length * currentDpr);
                     rect = new Rectangle(form.DisplayRectangle.Width / 2 - radius, form.DisplayRectangle.Height / 2 - radius, radius * 2, radius * 2);
 
                     radius = 8;
@@ -133,19 +133,19 @@ namespace SnapToolsWPF.overlay.selection
             }
         }
 
-        public static async void Show(string data, Callback c = null)
+        public static async void Show(string data, Callback callback = null)
         {
             try
             {
                 App.keyListener.Remove();
-                callback = c;
+                Overlay.callback = callback;
 
                 settings = JsonSerializer.Deserialize<Settings>(Uri.UnescapeDataString(data));
                 var displayScale = Utilities.GetDisplayScale();
-                cScreen = Screen.FromPoint(new Point(settings.x, settings.y));
-                cdpr = (double)cScreen.Bounds.Width / System.Windows.SystemParameters.PrimaryScreenWidth;
+                currentScreen = Screen.FromPoint(new Point(settings.x, settings.y));
+                currentDpr = currentScreen.Bounds.Width / System.Windows.SystemParameters.PrimaryScreenWidth;
 
-                if (cdpr != 1)
+                if (currentDpr != 1)
                 {
                     settings.width = (int)Math.Ceiling(settings.width * displayScale);
                     settings.height = (int)Math.Ceiling(settings.height * displayScale);
@@ -185,14 +185,14 @@ namespace SnapToolsWPF.overlay.selection
             }
             catch (Exception e)
             {
-                Logger.Log("ERROR: SnapToolsWPF.overlay.selection.Overlay.Show: " + e.Message.ToString(), true);
+                Logger.Log("ERROR: SnapToolsWPF.overlay.selection.Overlay.Show: " + e.Message, true);
                 // Hides the frame, adds the key listener back and hands the caller an empty list.
                 base64s = new List<string>();
                 Hide();
             }
         }
 
-        private static async void TimerOnElapsed(System.Object source, ElapsedEventArgs e)
+        private static async void TimerOnElapsed(object source, ElapsedEventArgs e)
         {
             int value = int.Parse(label.Text);
             value--;
