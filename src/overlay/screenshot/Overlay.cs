@@ -197,8 +197,6 @@ namespace SnapToolsWPF.overlay.screenshot
 
             html = html.Replace("const APP_TYPE = 0;", "const APP_TYPE = 1;");
 
-            Rectangle _vScreen = Screen.PrimaryScreen.Bounds;
-
             int index = html.LastIndexOf("</body>", StringComparison.Ordinal);
             string script = @"
                         <script>
@@ -427,7 +425,7 @@ namespace SnapToolsWPF.overlay.screenshot
                                 {
                                     await Task.Delay(1000);
                                     string base64 = await Utilities.GrabRegionScroll(result.x.Value, result.y.Value, result.width.Value, result.height.Value, result.captureMode != "scrollcapture_vertically" ? 1 : 0, App.uiLanguageStringsOverlayScreenshot["message_scroll_capture_end_reached"], App.uiLanguageStringsOverlayScreenshot["message_scroll_capture_limit_reached_repeat"], Path.Join(settings.outputFolder, settings.outputName), 1);
-                                    if (settings.playCaptureSound == true) App.PlayCaptureSound();
+                                    if (settings.playCaptureSound) App.PlayCaptureSound();
                                     SnapToolsWPF.overlay.selection.Overlay.Hide();
                                     result.base64 = base64;
                                     result.additionalFiles = Utilities.grabRegionScrollAdditionalFiles;
@@ -440,8 +438,8 @@ namespace SnapToolsWPF.overlay.screenshot
                         case "screenshot":
                             if (App.DEBUG)
                             {
-                                string test = result.base64;
-                                MemoryStream ms = new MemoryStream(Convert.FromBase64String(test.Substring("data:image/png;base64,".Length, test.Length - "data:image/png;base64,".Length)));
+                                string dataUrl = result.base64;
+                                MemoryStream ms = new MemoryStream(Convert.FromBase64String(dataUrl.Substring("data:image/png;base64,".Length, dataUrl.Length - "data:image/png;base64,".Length)));
                                 ms.Position = 0;
                                 Bitmap b = (Bitmap)Image.FromStream(ms);
                                 b.Save(@"C:\temp\SnapToolsWPF\Screenshot.png");
@@ -450,18 +448,17 @@ namespace SnapToolsWPF.overlay.screenshot
                             }
                             if (result.drawPointer == true)
                             {
-                                string test = result.base64;
-                                MemoryStream ms = new MemoryStream(Convert.FromBase64String(test.Substring("data:image/png;base64,".Length, test.Length - "data:image/png;base64,".Length)));
+                                string dataUrl = result.base64;
+                                MemoryStream ms = new MemoryStream(Convert.FromBase64String(dataUrl.Substring("data:image/png;base64,".Length, dataUrl.Length - "data:image/png;base64,".Length)));
                                 ms.Position = 0;
-                                MemoryStream ms2 = ms;
-                                Bitmap b = (Bitmap)Image.FromStream(ms2);
+                                Bitmap b = (Bitmap)Image.FromStream(ms);
                                 using (Graphics graphics = Graphics.FromImage(b))
                                 {
-                                    Rectangle _vScreen = (Rectangle) Utilities.GetVirtualScreen(false);
-                                    Utilities.DrawPointer(graphics, _vScreen.X + result.x.Value, _vScreen.Y + result.y.Value);
+                                    Rectangle virtualScreen = (Rectangle) Utilities.GetVirtualScreen(false);
+                                    Utilities.DrawPointer(graphics, virtualScreen.X + result.x.Value, virtualScreen.Y + result.y.Value);
                                 }
 
-                                ms2 = new MemoryStream();
+                                MemoryStream ms2 = new MemoryStream();
                                 b.Save(ms2, ImageFormat.Png);
                                 result.base64 = "data:image/png;base64," + Convert.ToBase64String(ms2.ToArray());
                                 b.Dispose();
@@ -544,7 +541,7 @@ namespace SnapToolsWPF.overlay.screenshot
                 }
                 catch (Exception ex)
                 {
-                    Logger.Log("ERROR: SnapToolsWPF.overlay.screenshot.Overlay.Show: " + ex.Message.ToString(), false);
+                    Logger.Log("ERROR: SnapToolsWPF.overlay.screenshot.Overlay.Show: " + ex.Message, false);
                     // Retried for a second, for a possibly incomplete webview on first launch; an
                     // error that lasts ends the show and adds the key listener back.
                     if (retries < 10)
