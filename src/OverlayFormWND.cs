@@ -15,7 +15,7 @@ internal class OverlayFormWND : OverlayForm
     public OverlayFormWND(bool canActivate = true) : base(canActivate)
     {
         // register the global "cancel" keyboard shortcut (ALT+ESC)
-        Utilities.RegisterHotKey(Handle, 0, (uint)1, (int)Keys.Escape);
+        Utilities.RegisterHotKey(Handle, 0, 1, (int)Keys.Escape);
         // without this registration WM_CLIPBOARDUPDATE never arrives
         Utilities.AddClipboardFormatListener(Handle);
     }
