@@ -116,7 +116,7 @@ internal class ImageStitcher
     /// Each argument pair is the same byte of two pixels; all three must be within tolerance, and
     /// alpha is never compared.
     /// </summary>
-    static bool Equals(int r1, int r2, int b1, int b2, int g1, int g2)
+    static bool Equals(int r1, int r2, int g1, int g2, int b1, int b2)
     {
         return Math.Abs(r1 - r2) <= COLOR_TOLERANCE && 
                Math.Abs(g1 - g2) <= COLOR_TOLERANCE && 
