@@ -34,9 +34,9 @@ class NAudioUtils
     {
         MMDeviceEnumerator enumerator = new MMDeviceEnumerator();
 
-        var d = enumerator.EnumerateAudioEndPoints(DataFlow.Capture, DeviceState.Active);
+        var devices = enumerator.EnumerateAudioEndPoints(DataFlow.Capture, DeviceState.Active);
 
-        foreach (var device in d)
+        foreach (var device in devices)
         {
             if (device.FriendlyName == deviceName)
                 return device;
@@ -51,9 +51,9 @@ class NAudioUtils
 
         using MMDeviceEnumerator enumerator = new MMDeviceEnumerator();
 
-        var d = enumerator.EnumerateAudioEndPoints(DataFlow.Capture, DeviceState.Active);
+        var devices = enumerator.EnumerateAudioEndPoints(DataFlow.Capture, DeviceState.Active);
 
-        foreach (var device in d)
+        foreach (var device in devices)
         {
             output.Add(device.FriendlyName);
             device.Dispose();
@@ -66,10 +66,10 @@ class NAudioUtils
     {
         Logger.Log("SnapToolsWPF.overlay.naudio.NAudioUtils.GetDuration: " + filePath);
 
-        WaveFileReader wf = new WaveFileReader(filePath);
+        WaveFileReader reader = new WaveFileReader(filePath);
 
-        double duration = Math.Round(wf.TotalTime.TotalMilliseconds);
-        wf.Close();
+        double duration = Math.Round(reader.TotalTime.TotalMilliseconds);
+        reader.Close();
 
         return (int) duration;
     }
