@@ -31,8 +31,8 @@ namespace SnapToolsWPF.utils
 
         public static string Create(string currentAudioDevice = "", string currentVideoDevice = "")
         {
-            string DisplaysBounds = Utilities.GetDisplaysBounds();
-            string ApplicationWindows = Utilities.GetApplicationWindowsData(true, false, false);
+            string displaysBounds = Utilities.GetDisplaysBounds();
+            string applicationWindows = Utilities.GetApplicationWindowsData(true, false, false);
             List<string> runningProcessNames = new List<string>();
             foreach (Process nextProcess in Process.GetProcesses())
             {
@@ -46,18 +46,18 @@ namespace SnapToolsWPF.utils
             StringBuilder runningProcessesData = new StringBuilder();
             foreach (string nextName in runningProcessNames)
             {
-                _ = runningProcessesData.AppendLine(nextName);
+                runningProcessesData.AppendLine(nextName);
             }
             return (
             $"{DateTime.Now.ToString()}\r\n" +
 
             "\r\n" +
             "# DISPLAY BOUNDS\r\n" +
-            $"\r\n{DisplaysBounds}\r\n" +
+            $"\r\n{displaysBounds}\r\n" +
 
             "\r\n" +
             "# APPLICATION WINDOWS\r\n" +
-            $"\r\n{ApplicationWindows}\r\n" +
+            $"\r\n{applicationWindows}\r\n" +
 
             "\r\n" +
             "# CURRENT CAPTURE DEVICES\r\n" +
@@ -106,16 +106,16 @@ namespace SnapToolsWPF.utils
                         }
                     }
                 }
-                int idx = Math.Max(errors.Count - maxEntries, 0);
-                for (int count = idx; count < errors.Count; count++)
+                int first = Math.Max(errors.Count - maxEntries, 0);
+                for (int i = first; i < errors.Count; i++)
                 {
-                    EventLogEntry entry = errors[count];
-                    _ = errorLog.Append(entry.TimeWritten.ToString()).Append(": ").Append(entry.Message).AppendLine();
+                    EventLogEntry entry = errors[i];
+                    errorLog.Append(entry.TimeWritten.ToString()).Append(": ").Append(entry.Message).AppendLine();
                 }
             }
             catch (Exception e)
             {
-                _ = errorLog.Append($"ERROR: Report.GetErrorLog: {e.Message}").AppendLine().AppendLine();
+                errorLog.Append($"ERROR: Report.GetErrorLog: {e.Message}").AppendLine().AppendLine();
             }
             return errorLog.ToString().Trim();
         }
