@@ -39,7 +39,7 @@ namespace SnapToolsWPF.overlay.video
             if (!settings.outputFolder.EndsWith(@"\"))
                 settings.outputFolder += @"\";
 
-            var bitrate = (int)Math.Round((double)(settings.width * settings.height / 1000 * settings.fps * quality));
+            var bitrate = (int)Math.Round(settings.width * settings.height / 1000 * settings.fps * quality);
 
             var args = $"X={settings.x} Y={settings.y} Width={settings.width} Height={settings.height} Framerate={settings.fps} Bitrate={bitrate} UseHardwareAcceleration={settings.useHardwareAcceleration.ToString().ToLower()} EnableMousePointer=true \"Filepath={(settings.outputFolder + settings.outputName)}\" CaptureSystemAudio={settings.captureSystemAudio.ToString().ToLower()}";
             if (settings.audioInputDeviceNames.Count > 0)
@@ -129,7 +129,7 @@ namespace SnapToolsWPF.overlay.video
             {
                 Task.Run(() =>
                 {
-                    int c = 0;
+                    int duplicateCount = 0;
                     while (running)
                     {
                         Thread.Sleep(500);
@@ -142,7 +142,7 @@ namespace SnapToolsWPF.overlay.video
 
                         if (sameImage)
                         {
-                            if (++c == DUPLICATES_THRESHOLD)
+                            if (++duplicateCount == DUPLICATES_THRESHOLD)
                             {
                                 running = false;
                                 Overlay.Stop();
@@ -150,7 +150,7 @@ namespace SnapToolsWPF.overlay.video
                         }
                         else
                         {
-                            c = 0;
+                            duplicateCount = 0;
                         }
                     }
                 });
