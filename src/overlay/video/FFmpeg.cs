@@ -76,7 +76,7 @@ namespace SnapToolsWPF.overlay.video {
              */
 
             string arguments = $"-hide_banner -list_options true -f dshow -i video=\"{EscapeArgument(videoDeviceName)}\"";
-            Logger.Log($"SnapToolsWPF.overlay.video.ffmpeg.FFmpeg.GetCaptureDeviceResolutions: {FFMPEG_EXE_PATH} {arguments}", false);
+            Logger.Log($"SnapToolsWPF.overlay.video.FFmpeg.GetCaptureDeviceResolutions: {FFMPEG_EXE_PATH} {arguments}", false);
 
             using Process process = CreateProcess(FFMPEG_EXE_PATH, arguments, true);
             string errOutput = process.StandardError.ReadToEnd();
@@ -90,28 +90,28 @@ namespace SnapToolsWPF.overlay.video {
                     if (trimmedLine.Contains("min s=") && trimmedLine.Contains("max s=")) {
                         var startIndex = trimmedLine.IndexOf("s=", StringComparison.Ordinal) + 2;
                         var endIndex = trimmedLine.IndexOf(" ", startIndex, StringComparison.Ordinal);
-                        var tmp = trimmedLine.Substring(startIndex, endIndex - startIndex);
+                        var resolution = trimmedLine.Substring(startIndex, endIndex - startIndex);
 
-                        if (!resolutions.Contains(tmp)) {
-                            resolutions.Add(tmp);
-                            var res = tmp.Split("x");
+                        if (!resolutions.Contains(resolution)) {
+                            resolutions.Add(resolution);
+                            var components = resolution.Split("x");
                             resolutionsParsed.Add(new Dictionary<string, int> {
-                                { "width", int.Parse(res[0]) },
-                                { "height", int.Parse(res[1]) },
+                                { "width", int.Parse(components[0]) },
+                                { "height", int.Parse(components[1]) },
                             });
                         }
                     }
                 }
                 resolutionsParsed.Sort((x, y) => x["width"].CompareTo(y["width"]));
             } catch (Exception e) {
-                Logger.Log($"ERROR: SnapToolsWPF.overlay.video.ffmpeg.FFmpeg.GetCaptureDeviceResolutions: {e.Message}", true);
+                Logger.Log($"ERROR: SnapToolsWPF.overlay.video.FFmpeg.GetCaptureDeviceResolutions: {e.Message}", true);
             }
             return resolutionsParsed;
         }
 
         public static Dictionary<string, List<string>> GetCaptureDevices() {
             string arguments = "-hide_banner -list_devices true -f dshow -i dummy";
-            Logger.Log($"SnapToolsWPF.overlay.video.ffmpeg.FFmpeg.GetCaptureDevices: {FFMPEG_EXE_PATH} {arguments}", false);
+            Logger.Log($"SnapToolsWPF.overlay.video.FFmpeg.GetCaptureDevices: {FFMPEG_EXE_PATH} {arguments}", false);
             using Process process = CreateProcess(FFMPEG_EXE_PATH, arguments, true);
             string errOutput = process.StandardError.ReadToEnd();
             process.WaitForExit();
@@ -127,17 +127,17 @@ namespace SnapToolsWPF.overlay.video {
                     if (trimmedLine.EndsWith("(audio)") || trimmedLine.EndsWith("(video)")) {
                         var startIndex = trimmedLine.IndexOf("\"", StringComparison.Ordinal) + 1;
                         var endIndex = trimmedLine.IndexOf("\"", startIndex, StringComparison.Ordinal);
-                        var tmp = trimmedLine.Substring(startIndex, endIndex - startIndex);
+                        var deviceName = trimmedLine.Substring(startIndex, endIndex - startIndex);
 
                         if (trimmedLine.EndsWith("(audio)")) {
-                            devices["audio"].Add(tmp);
+                            devices["audio"].Add(deviceName);
                         } else {
-                            devices["video"].Add(tmp);
+                            devices["video"].Add(deviceName);
                         }
                     }
                 }
             } catch (Exception e) {
-                Logger.Log($"ERROR: SnapToolsWPF.overlay.video.ffmpeg.FFmpeg.GetCaptureDevices: {e.Message}", true);
+                Logger.Log($"ERROR: SnapToolsWPF.overlay.video.FFmpeg.GetCaptureDevices: {e.Message}", true);
             }
 
             return devices;
@@ -149,7 +149,7 @@ namespace SnapToolsWPF.overlay.video {
 
         private static async Task<bool> HasAccessCaptureDevice(string deviceName, string type) {
             string arguments = $"-left -10000 -top 0 -loglevel error -noborder -fast -an -f dshow {type}=\"{EscapeArgument(deviceName)}\"";
-            Logger.Log($"SnapToolsWPF.overlay.video.ffmpeg.FFmpeg.HasAccessCaptureDevice: {FFPLAY_EXE_PATH} {arguments}", false);
+            Logger.Log($"SnapToolsWPF.overlay.video.FFmpeg.HasAccessCaptureDevice: {FFPLAY_EXE_PATH} {arguments}", false);
 
             Process ffmpegProcess = CreateProcess(FFPLAY_EXE_PATH, arguments, true);
             Task.Run(async () => {
@@ -193,7 +193,7 @@ namespace SnapToolsWPF.overlay.video {
                                $"-err_detect ignore_err -loglevel error " +
                                $"-rtbufsize 100M " +
                                $"-f dshow -video_size {width}x{height} -i video=\"{EscapeArgument(deviceName)}\"";
-            Logger.Log($"SnapToolsWPF.overlay.video.ffmpeg.FFmpeg.WebcamShow: {FFPLAY_EXE_PATH} {arguments}", false);
+            Logger.Log($"SnapToolsWPF.overlay.video.FFmpeg.WebcamShow: {FFPLAY_EXE_PATH} {arguments}", false);
 
             webcamProcess = CreateProcess(FFPLAY_EXE_PATH, arguments);
 
@@ -225,7 +225,7 @@ namespace SnapToolsWPF.overlay.video {
                 if (File.Exists(tempFileError)) File.Delete(tempFileError);
                 if (File.Exists(tempFileReady)) File.Delete(tempFileReady);
 
-                Logger.Log($"SnapToolsWPF.overlay.video.ffmpeg.FFmpeg.WebcamShow: {WEBCAM_EXE_PATH} {arguments}", false);
+                Logger.Log($"SnapToolsWPF.overlay.video.FFmpeg.WebcamShow: {WEBCAM_EXE_PATH} {arguments}", false);
                 webcamProcess = new Process();
                 ProcessStartInfo psi = new ProcessStartInfo {
                     FileName = WEBCAM_EXE_PATH,
@@ -261,7 +261,7 @@ namespace SnapToolsWPF.overlay.video {
                     }, null);
                 });
             } catch (Exception e) {
-                Logger.Log($"SnapToolsWPF.overlay.video.ffmpeg.FFmpeg.WebcamShow: {WEBCAM_EXE_PATH} {arguments}; {e.Message}", false);
+                Logger.Log($"SnapToolsWPF.overlay.video.FFmpeg.WebcamShow: {WEBCAM_EXE_PATH} {arguments}; {e.Message}", false);
                 WebcamHide(false);
                 SignalError(App.statusSocket);
             }
