@@ -337,18 +337,18 @@ namespace SnapToolsWPF.overlay.video.ffmpeg
             {
                 App.BusyWindowShow(Overlay.settings.x, Overlay.settings.y);
 
-                bool loop = false;
+                bool assembleFailed = false;
 
                 foreach (FFmpegCapture c in ffmpegCaptures)
                 {
                     if (!c.Assemble())
                     {
-                        loop = true;
+                        assembleFailed = true;
                         break;
                     }
                 }
 
-                if (loop || !GrabRegionAssemble())
+                if (assembleFailed || !GrabRegionAssemble())
                 {
                     Overlay.OnFFmpegMessage(Abort("ERROR: " + typeof(FFmpeg) + ".GrabRegionStop: Unable to assemble captures"), App.dataSocket);
                 }

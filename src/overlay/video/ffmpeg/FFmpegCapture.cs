@@ -264,7 +264,7 @@ namespace SnapToolsWPF.overlay.video.ffmpeg
             {
                 if (!c.Stop())
                 {
-                    Logger.Log("ERROR: " + typeof(FFmpegCapture) + ".Stop: Unable to stop capure process for '" + c.filePath + "'");
+                    Logger.Log("ERROR: " + typeof(FFmpegCapture) + ".Stop: Unable to stop capture process for '" + c.filePath + "'");
                     return false;
                 }
             }

@@ -12,14 +12,14 @@ namespace SnapToolsWPF.overlay.video.ffmpeg {
         }
 
         public static void Mix(List<string> inputFilePaths, string outputFilePath) {
-            string sb = "";
+            string arguments = "";
             foreach (string filePath in inputFilePaths) {
-                sb += "-hide_banner -i \"" + filePath + "\" ";
+                arguments += "-hide_banner -i \"" + filePath + "\" ";
             }
-            sb += $"-filter_complex amix=inputs={inputFilePaths.Count} -y \"{outputFilePath}\"";
+            arguments += $"-filter_complex amix=inputs={inputFilePaths.Count} -y \"{outputFilePath}\"";
 
-            Logger.Log("SnapToolsWPF.overlay.video.ffmpeg.FFmpegProcessCaptureAudio.Merge: " + FFmpeg.FFMPEG_EXE_PATH + " " + sb);
-            using System.Diagnostics.Process ffmpegProcess = FFmpeg.CreateProcess(FFmpeg.FFMPEG_EXE_PATH, sb);
+            Logger.Log("SnapToolsWPF.overlay.video.ffmpeg.FFmpegProcessCaptureAudio.Mix: " + FFmpeg.FFMPEG_EXE_PATH + " " + arguments);
+            using System.Diagnostics.Process ffmpegProcess = FFmpeg.CreateProcess(FFmpeg.FFMPEG_EXE_PATH, arguments);
             ffmpegProcess.WaitForExit();
         }
 
@@ -33,14 +33,14 @@ namespace SnapToolsWPF.overlay.video.ffmpeg {
 
             // A failed run keeps the original, which is used unpadded.
             if (ffmpegProcess.ExitCode != 0) {
-                Logger.Log("ERROR: SnapToolsWPF.overlay.video.ffmpeg.FFmpegCaptureProcessAudio.Pad: ffmpeg exited with code " + ffmpegProcess.ExitCode);
+                Logger.Log("ERROR: SnapToolsWPF.overlay.video.ffmpeg.FFmpegProcessCaptureAudio.Pad: ffmpeg exited with code " + ffmpegProcess.ExitCode);
                 return filePath;
             }
 
             try {
                 File.Delete(filePath);
             } catch (Exception e) {
-                Logger.Log("ERROR: SnapToolsWPF.overlay.video.ffmpeg.FFmpegCaptureProcessAudio.Pad: Unable to delete '" + filePath + "'; " + e.Message);
+                Logger.Log("ERROR: SnapToolsWPF.overlay.video.ffmpeg.FFmpegProcessCaptureAudio.Pad: Unable to delete '" + filePath + "'; " + e.Message);
             }
             return outputFilePath;
         }
@@ -56,14 +56,14 @@ namespace SnapToolsWPF.overlay.video.ffmpeg {
 
             // A failed run keeps the original, which is used untrimmed.
             if (ffmpegProcess.ExitCode != 0) {
-                Logger.Log("ERROR: SnapToolsWPF.overlay.video.ffmpeg.FFmpegCaptureProcessAudio.Trim: ffmpeg exited with code " + ffmpegProcess.ExitCode);
+                Logger.Log("ERROR: SnapToolsWPF.overlay.video.ffmpeg.FFmpegProcessCaptureAudio.Trim: ffmpeg exited with code " + ffmpegProcess.ExitCode);
                 return filePath;
             }
 
             try {
                 File.Delete(filePath);
             } catch (Exception e) {
-                Logger.Log("ERROR: SnapToolsWPF.overlay.video.ffmpeg.FFmpegCaptureProcessAudio.Trim: Unable to delete'" + filePath + "'; " + e.Message);
+                Logger.Log("ERROR: SnapToolsWPF.overlay.video.ffmpeg.FFmpegProcessCaptureAudio.Trim: Unable to delete '" + filePath + "'; " + e.Message);
             }
 
             return outputFilePath;
